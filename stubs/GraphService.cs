@@ -1,7 +1,7 @@
 /*
  * Stand-in for the graph service, a server that can't be had here: a small HTTP service on the
  * address it is given (from a setting; 127.0.0.1 in the example and the tests). It checks the
- * "epi-single" key or the HMAC signature (401 otherwise), takes the schema at POST
+ * "epi-single" key, or the HMAC signature once it has a secret (401 otherwise), takes the schema at POST
  * api/content/v3/types and NDJSON bulk lines at POST api/content/v2/data, answers a journal id and
  * holds what it was sent, readable through Schema and Documents.
  */
@@ -25,7 +25,7 @@ public sealed class GraphService : IDisposable
     private readonly Dictionary<string, GraphDocument> _documents = new();
 
     /// <param name="address">Prefix to listen on, such as http://127.0.0.1:8765/.</param>
-    /// <param name="secret">Base64 secret for HMAC requests; null accepts the key alone.</param>
+    /// <param name="secret">Base64 secret: requests must then be HMAC-signed; null takes the key alone.</param>
     public GraphService(string address, string appKey, string? secret)
     {
         _appKey = appKey;
@@ -103,15 +103,15 @@ public sealed class GraphService : IDisposable
 
     private bool IsAuthorized(string? authorization, string method, string pathAndQuery, string body)
     {
-        if (authorization == "epi-single " + _appKey)
+        if (_algorithm == null)
         {
-            return true;
+            return authorization == "epi-single " + _appKey;
         }
 
         var parts = authorization?.StartsWith("epi-hmac ", StringComparison.Ordinal) == true
             ? authorization["epi-hmac ".Length..].Split(':')
             : Array.Empty<string>();
-        return _algorithm != null && parts.Length == 3 && parts[0] == _appKey &&
+        return parts.Length == 3 && parts[0] == _appKey &&
                parts[2] == DefaultHmacDeclarationFactory.Sign(_algorithm, _appKey, method, pathAndQuery, parts[1], Encoding.UTF8.GetBytes(body));
     }
 
