@@ -34,7 +34,7 @@ namespace Optimizely.Cms.Forms.Core
 {
     public interface IFormRepository
     {
-        Task<FormContainer> GetAsync(string key, string language, string? version, CancellationToken cancellationToken = default);
+        Task<FormContainer> GetAsync(string key, string language, string version, CancellationToken cancellationToken = default);
     }
 
     /// <summary>Reads the form block version from the CMS stand-in; the key is the guid in "N" form.</summary>
@@ -44,11 +44,11 @@ namespace Optimizely.Cms.Forms.Core
 
         public FormRepository(InMemoryContentStore store) => _store = store;
 
-        public Task<FormContainer> GetAsync(string key, string language, string? version, CancellationToken cancellationToken = default)
+        public Task<FormContainer> GetAsync(string key, string language, string version, CancellationToken cancellationToken = default)
         {
             var block = _store.Versions.OfType<FormContainerBlock>().FirstOrDefault(b =>
                     b.ContentGuid.ToString("N") == key && b.Language.Name == language &&
-                    b.ContentLink.WorkID.ToString(CultureInfo.InvariantCulture) == (version ?? "0"))
+                    b.ContentLink.WorkID.ToString(CultureInfo.InvariantCulture) == version)
                 ?? throw new InvalidOperationException($"No form {key} in '{language}', version {version}.");
 
             return Task.FromResult(new FormContainer
