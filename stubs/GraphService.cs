@@ -152,7 +152,7 @@ public sealed class GraphService : IDisposable
             var id = operation.Value.GetProperty("_id").GetString() ?? throw new FormatException("_id is null.");
             if (operation.Name == "index")
             {
-                if (++i == lines.Length || JsonDocument.Parse(lines[i]).RootElement.ValueKind != JsonValueKind.Object)
+                if (++i == lines.Length || JsonSerializer.Deserialize<JsonElement>(lines[i]).ValueKind != JsonValueKind.Object)
                 {
                     throw new FormatException($"Index line for {id} has no document.");
                 }
