@@ -148,7 +148,7 @@ internal class FormSerializer
         var contentReference = _permanentLinkMapper.Find(contentGuid)?.ContentReference;
         var securityDescriptor = _contentSecurityRepository.Get(contentReference);
         // Only entries whose access includes Read are kept, split by entity type into role names
-        // and user names; a null status becomes empty, and Changed is stamped with the local time
+        // and user names; a null status becomes empty, and Changed is stamped with the UTC time
         // of serialization.
         FormContainerSyncModel syncModel = new(formContainerModel)
         {
@@ -157,7 +157,7 @@ internal class FormSerializer
                 x.EntityType == SecurityEntityType.Role && x.Access.HasFlag(AccessLevel.Read)).Select(x => x.Name).ToList(),
             UsersWithReadAccess = securityDescriptor.Entries.Where(x =>
                 x.EntityType == SecurityEntityType.User && x.Access.HasFlag(AccessLevel.Read)).Select(x => x.Name).ToList(),
-            Changed = DateTime.Now,
+            Changed = DateTime.UtcNow,
             StartPublish = publishDate,
             StopPublish = stopDate
         };
