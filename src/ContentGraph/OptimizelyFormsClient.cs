@@ -30,7 +30,7 @@ internal class OptimizelyFormsClient
     /// User-Agent string for the client.
     /// </summary>
     private static string USER_AGENT =>
-        $"{"EPiServer-Find-NET-API/"}{typeof(IClient).Assembly.GetName().Version}";
+        $"EPiServer-Find-NET-API/{typeof(IClient).Assembly.GetName().Version}";
 
     // Header that determines the slot where content is synchronized.
     private const string UseNewSlotHeader = "cg-deploy-new";
