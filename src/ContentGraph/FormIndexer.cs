@@ -154,7 +154,7 @@ internal class FormIndexer
 
                         totalContetSb.AppendLine(
                             await _formSerializer.CreateJsonFormContainerData(
-                                contentReference.GetContentGuid(), language, contentReference?.WorkID.ToString(CultureInfo.InvariantCulture), status, startPublish, stopPublish, cancellationToken));
+                                contentReference.GetContentGuid(), language, contentReference.WorkID.ToString(CultureInfo.InvariantCulture), status, startPublish, stopPublish, cancellationToken));
                     }
                 }
 
@@ -226,7 +226,7 @@ internal class FormIndexer
                     var streamOperation = new StreamDeleteOperation
                     {
                         Id = GetId(deleteItem.ContentGuid, deleteItem.WorkID, deleteItem.Language,
-                            deleteItem.Status.HasValue ? deleteItem.Status.Value.ToString() : null),
+                            deleteItem.Status?.ToString()),
                         LanguageRouting = deleteItem.Language,
                         HardDeleted = deleteItem.HardDeleted
                     };
@@ -291,8 +291,7 @@ internal class FormIndexer
             return false;
         }
 
-        if ((versionStatus.HasValue && versionStatus.GetValueOrDefault() != VersionStatus.Published) ||
-            workID.GetValueOrDefault() > 0)
+        if ((versionStatus.HasValue && versionStatus != VersionStatus.Published) || workID > 0)
         {
             return true;
         }
@@ -307,8 +306,7 @@ internal class FormIndexer
     /// </summary>
     private static string GetId(Guid? contentGuid, int? workId, string language, string status)
     {
-        var contentGuidValue = contentGuid ??= Guid.Empty;
-        var formId = contentGuidValue.ToString("N") ?? Guid.Empty.ToString("N");
+        var formId = (contentGuid ?? Guid.Empty).ToString("N");
         
         if(status == null)
         {
