@@ -118,11 +118,9 @@ internal class FormSerializer
     private IDictionary<string, string> GetContentTypesJson(
         IDictionary<string, ContentTypeMetadata> contentTypes)
     {
-        var result = contentTypes.ToDictionary(
+        return contentTypes.ToDictionary(
             m => m.Key,
             m => JsonSerializer.Serialize(m.Value, ContentTypeMetadataSerializerOptions));
-
-        return result;
     }
 
     public async Task<string> CreateJsonFormContainerData(
@@ -178,7 +176,7 @@ internal class FormSerializer
     /// </summary>
     public ContentTypeSerializeResult CreateJsonListForFormTypes()
     {
-        var result = new ContentTypeSerializeResult
+        return new ContentTypeSerializeResult
         {
             Languages = this._languagesResolver.GetUsedLanguages(),
             ContentTypes =
@@ -193,8 +191,6 @@ internal class FormSerializer
                 }
             }
         };
-
-        return result;
     }
 
     private ContentTypeMetadata CreateFormContainerTypeMetadata()
